@@ -1406,6 +1406,9 @@ public sealed class StorageGui : MonoBehaviour
             // While help is open, the rest of the window is not drawn.
             return;
         }
+        // The report lies over the tab row and the grid, so it takes its clicks before the controls
+        // beneath it see them; it is painted last, on top.
+        if(_depositReportOpen&&!_craftingTab&&!_upgradeTab&&Event.current.type!=EventType.Repaint)DrawDepositReport();
 
         // Used slots count stacks, not items, so that the figure compares with the capacity in
         // slots.
@@ -1600,7 +1603,7 @@ public sealed class StorageGui : MonoBehaviour
         GUI.Label(new Rect(18,footerY+6,Mathf.Max(80,storageResetX-26),24),MagicStoragePlugin.RepairOnDeposit.Value?MSLoc.T("repair_on"):MSLoc.T("repair_off"));
         if(FitButton(new Rect(storageResetX,footerY,storageResetW,32),MSLoc.T("reset_ui"),_button))ResetWindowLayout();
         if(FitButton(new Rect(storageCloseX,footerY,storageCloseW,32),MSLoc.T("close"),_button))Close();
-        if(_depositReportOpen)DrawDepositReport();
+        if(_depositReportOpen&&Event.current.type==EventType.Repaint)DrawDepositReport();
         else if(_depositReport!=null&&_depositReport.Entries.Count>0)
         {
             if(FitButton(new Rect(18,footerY-29,160,26),"Deposit Report",_button))_depositReportOpen=true;
