@@ -64,6 +64,7 @@ namespace StandIns
                     InventoryGui.instance.Hide();
                     player.gameObject.SetActive(false);
                     Player.m_localPlayer = null;
+                    Hud.instance.m_hoverName.text = "";
                     if (m_menu == null) m_menu = new GameObject("FejdStartup", typeof(FejdStartup));
                     Frame();
                     break;

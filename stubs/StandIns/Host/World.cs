@@ -73,6 +73,8 @@ namespace StandIns
             torch.m_useDurability = true; torch.m_maxDurability = 20; torch.m_durabilityPerLevel = 0;
             Item("QueensJam", "item_queensjam", "Queens Jam", ItemDrop.ItemType.Consumable, 10, 1f).m_food = 14f;
 
+            foreach (var go in ObjectDB.instance.m_items) go.GetComponent<ItemDrop>().m_itemData.m_durability = go.GetComponent<ItemDrop>().m_itemData.GetMaxDurability();
+
             var table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
             table.transform.SetParent(PrefabRoot.transform, false);
             hammer.m_buildPieces = table;
