@@ -653,9 +653,10 @@ public static class StorageNetwork
                 string csName = cs.gameObject.name.Replace("(Clone)", "");
                 if (!string.Equals(csName, stationName, StringComparison.OrdinalIgnoreCase)) continue;
                 if (Vector3.Distance(player.transform.position, cs.transform.position) > 20f) continue;
-                // If GetLevel is missing or throws, a matching station counts as level 1.
+                // If GetLevel is missing or throws, a matching station counts as level 1. The game's
+                // GetLevel takes checkExtensions, which is passed as true.
                 int level = 1;
-                try { var m = AccessTools.Method(typeof(CraftingStation), "GetLevel"); if (m != null) level = Convert.ToInt32(m.Invoke(cs, null)); } catch { }
+                try { var m = AccessTools.Method(typeof(CraftingStation), "GetLevel"); if (m != null) level = Convert.ToInt32(m.Invoke(cs, m.GetParameters().Length == 0 ? null : new object[] { true })); } catch { }
                 if (level > bestLevel) { bestStation = cs; bestLevel = level; }
             }
             string stationDisplay = Localization.instance != null ? Localization.instance.Localize(stationPrefab.m_name) : stationPrefab.m_name;
