@@ -226,6 +226,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal MonoBehaviour m_owner;
         internal object m_wait;
+        internal int m_startFrame;
     }
 
     public class YieldInstruction { }
@@ -248,7 +249,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine { m_owner = this };
+            var co = new Coroutine { m_owner = this, m_startFrame = Time.frameCount };
             co.m_stack.Push(routine);
             Scene.Coroutines.Add(co);
             Scene.StepCoroutine(co);
@@ -331,6 +332,7 @@ namespace UnityEngine
             foreach (var co in Coroutines.ToList())
             {
                 if (co.m_wait is CustomYieldInstruction w && w.keepWaiting) continue;
+                if (co.m_wait == null && co.m_startFrame == Time.frameCount) continue;
                 if (co.m_wait is CustomYieldInstruction || co.m_wait == null) StepCoroutine(co);
             }
         }
