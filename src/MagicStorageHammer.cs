@@ -143,6 +143,9 @@ internal static class MagicStorageHammerSystem
     internal static bool BeginMenuSnapshot(Player player)
     {
         if (!IsEquipped(player)) return false;
+        // The snapshot stands only while its Core is still the linked one in the remote's range;
+        // out of range the build check falls back to the inventory alone.
+        if (!WirelessRemoteSystem.TryGetBuildCore(player, out StorageCore core) || core != _cachedCore) Invalidate();
         if (_menuSnapshotValid && _cachedCore != null && _cachedTotals != null && _cachedPlayerTotals != null) return true;
         Prewarm(player);
         return _menuSnapshotValid && _cachedCore != null && _cachedTotals != null && _cachedPlayerTotals != null;
