@@ -219,7 +219,7 @@ namespace MagicStorageValheim
             {
                 Add("Bien démarrer", heading, 6);
                 Add("Magic Storage se débloque avec la progression normale de Valheim. Vous n'avez pas besoin d'un wiki ni d'une liste de spoilers. Découvrez les matériaux normalement, puis consultez la catégorie <b>Divers</b> de votre Marteau et les recettes de l'Établi lorsque vous apprenez de nouveaux ingrédients.", body, 10);
-                Add("Votre premier objectif est un <b>Cœur de stockage</b> et au moins une <b>Unité de stockage</b>. Le Cœur utilise du Bois précieux, des Rubis et un trophée du début du jeu. Le trophée exact n'est volontairement pas nommé ici. Une Unité de stockage de base coûte 20 Bois.", body, 14);
+                Add("Votre premier objectif est un <b>Cœur de stockage</b> et au moins une <b>Unité de stockage</b>. Le Cœur utilise du Bois précieux, des Rubis et un trophée du début du jeu. Le trophée exact n'est volontairement pas nommé ici. Une Unité de stockage de base coûte 20 Bois et 20 Pierres.", body, 14);
                 Add("Cœur de stockage", subheading, 4);
                 Add("Placez le Cœur au centre du réseau. Appuyez sur <b>G</b> en le regardant pour ouvrir Magic Storage. La fenêtre affiche le total combiné de chaque objet connecté. Le bouton Portée affiche la zone du réseau du Cœur.", body, 12);
                 Add("Unités de stockage", subheading, 4);
