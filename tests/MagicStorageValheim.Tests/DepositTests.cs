@@ -16,16 +16,6 @@ namespace MagicStorageValheim.Tests
 
         static StorageCore Core() => Object.FindObjectsByType<StorageCore>(FindObjectsSortMode.None).Single();
 
-        static ItemDrop.ItemData NewItem(string prefab, int stack, int x = 0, int y = 0)
-        {
-            var go = ObjectDB.instance.GetItemPrefab(prefab);
-            var item = go.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = go;
-            item.m_stack = stack;
-            item.m_gridPos = new Vector2i(x, y);
-            return item;
-        }
-
         [Fact]
         public void CursorDropCtrlClickAndSplitMoveIntoTheNetworkAndAFullNetworkKeepsTheStack()
         {
@@ -130,13 +120,13 @@ namespace MagicStorageValheim.Tests
             using var game = new Game();
             game.Run("spawn MagicStorageCore 0 0 3");
             var inv = new Inventory("test", null, 8, 4);
-            var noMeta = NewItem("Stone", 1, 1, 1); noMeta.m_shared = null;
-            var club = NewItem("Club", 1); club.m_equipped = true;
-            var favHotbar = NewItem("Raspberry", 2, 1, 0); FavoriteSystem.Toggle(favHotbar);
-            var fav = NewItem("Raspberry", 3, 2, 1); FavoriteSystem.Toggle(fav);
-            var resin = NewItem("Resin", 5, 4, 1);
+            var noMeta = Game.Item("Stone", 1, 1, 1); noMeta.m_shared = null;
+            var club = Game.Item("Club", 1); club.m_equipped = true;
+            var favHotbar = Game.Item("Raspberry", 2, 1, 0); FavoriteSystem.Toggle(favHotbar);
+            var fav = Game.Item("Raspberry", 3, 2, 1); FavoriteSystem.Toggle(fav);
+            var resin = Game.Item("Resin", 5, 4, 1);
             // The zero stack counts as stale: the batch stops before the Resin after it.
-            inv.GetAllItems().AddRange(new[] { noMeta, club, favHotbar, fav, NewItem("Stone", 0, 3, 1), resin });
+            inv.GetAllItems().AddRange(new[] { noMeta, club, favHotbar, fav, Game.Item("Stone", 0, 3, 1), resin });
 
             Assert.Equal(0, StorageNetwork.DepositAll(Core(), inv));
             var report = StorageNetwork.LastDepositAllReport;
@@ -158,8 +148,8 @@ namespace MagicStorageValheim.Tests
             var container = Core().Container;
             var inv = container.GetInventory();
             var before = inv.GetAllItems().ToDictionary(i => i, i => i.m_stack);
-            inv.AddItem(NewItem("Stone", 5));
-            inv.AddItem(NewItem("Resin", 2));
+            inv.AddItem(Game.Item("Stone", 5));
+            inv.AddItem(Game.Item("Resin", 2));
 
             Assert.False((bool)Call("RollBackCommittedDeposit", container, before, 6));
             Assert.Equal(35, inv.CountItems("$item_stone"));
@@ -173,7 +163,7 @@ namespace MagicStorageValheim.Tests
             Assert.Equal(0, inv.CountItems("$item_resin"));
             Assert.StartsWith("Stone|30|", zdo.GetString("items"));
 
-            inv.AddItem(NewItem("Resin", 2));
+            inv.AddItem(Game.Item("Resin", 2));
             zdo.SetOwner(2);
             Assert.False((bool)Call("RollBackCommittedDeposit", container, before, 2));
             Assert.Equal(2, inv.CountItems("$item_resin"));
@@ -183,8 +173,8 @@ namespace MagicStorageValheim.Tests
         public void MergeRefusesEquippedOrCustomDataStacksAndFailurePrefixesStopOrRetry()
         {
             using var game = new Game();
-            var a = NewItem("Wood", 10);
-            var b = NewItem("Wood", 20);
+            var a = Game.Item("Wood", 10);
+            var b = Game.Item("Wood", 20);
             Assert.True((bool)Call("CanSafelyMerge", a, b));
             a.m_equipped = b.m_equipped = true;
             Assert.False((bool)Call("CanSafelyMerge", a, b));

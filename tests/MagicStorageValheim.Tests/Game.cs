@@ -40,6 +40,15 @@ namespace MagicStorageValheim.Tests
             return m_driver.Transcript.Substring(start);
         }
 
+        /// <summary>A stack of the item prefab at a grid slot, made as the game makes items.</summary>
+        public static ItemDrop.ItemData Item(string prefab, int stack, int x = 0, int y = 0)
+        {
+            var item = ItemDrop.FromPrefab(ObjectDB.instance.GetItemPrefab(prefab));
+            item.m_stack = stack;
+            item.m_gridPos = new Vector2i(x, y);
+            return item;
+        }
+
         public void Dispose()
         {
             m_driver.Dispose();

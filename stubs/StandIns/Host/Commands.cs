@@ -98,9 +98,7 @@ namespace StandIns
 
         static ItemDrop.ItemData NewItem(string prefabName, int stack)
         {
-            var prefab = ObjectDB.instance.GetItemPrefab(prefabName) ?? throw new ArgumentException("unknown item " + prefabName);
-            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
+            var item = ItemDrop.FromPrefab(ObjectDB.instance.GetItemPrefab(prefabName) ?? throw new ArgumentException("unknown item " + prefabName));
             item.m_stack = stack;
             item.m_durability = item.GetMaxDurability();
             return item;
@@ -150,16 +148,29 @@ namespace StandIns
         void Key(string[] a)
         {
             var key = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
-            var mods = new List<KeyCode>();
-            if (a.Contains("shift")) mods.Add(KeyCode.LeftShift);
-            if (a.Contains("ctrl")) mods.Add(KeyCode.LeftControl);
-            if (a.Contains("alt")) mods.Add(KeyCode.LeftAlt);
-            foreach (var m in mods) Input.Press(m);
+            var mods = PressModifiers(a);
             Input.Press(key);
             m_pendingEvent = new Event { type = EventType.KeyDown, keyCode = key };
             Frame();
             Input.Release(key);
             foreach (var m in mods) Input.Release(m);
+        }
+
+        /// <summary>Holds the modifiers the command names (shift, ctrl, alt) and returns them for release.</summary>
+        static List<KeyCode> PressModifiers(string[] a)
+        {
+            var mods = new List<KeyCode>();
+            if (a.Contains("shift")) mods.Add(KeyCode.LeftShift);
+            if (a.Contains("ctrl")) mods.Add(KeyCode.LeftControl);
+            if (a.Contains("alt")) mods.Add(KeyCode.LeftAlt);
+            foreach (var m in mods) Input.Press(m);
+            return mods;
+        }
+
+        static void PrintCursor()
+        {
+            var gui = InventoryGui.instance;
+            Out("[Cursor] " + (gui.DragItem == null ? "empty" : $"{L(gui.DragItem.m_shared.m_name)} x{gui.DragAmount}"));
         }
 
         void Interact(bool hold)
@@ -180,10 +191,7 @@ namespace StandIns
         {
             var item = Find(a[1]);
             if (item == null) { Frame(); return; }
-            var mods = new List<KeyCode>();
-            if (a.Contains("shift")) mods.Add(KeyCode.LeftShift);
-            if (a.Contains("ctrl")) mods.Add(KeyCode.LeftControl);
-            foreach (var m in mods) Input.Press(m);
+            var mods = PressModifiers(a);
             Player.m_localPlayer.UseItem(Player.m_localPlayer.GetInventory(), item, true);
             Frame();
             foreach (var m in mods) Input.Release(m);
@@ -255,7 +263,7 @@ namespace StandIns
             gui.OnSelectedItem(gui.m_playerGrid, item, item.m_gridPos, mod);
             Frame();
             if (held != KeyCode.None) Input.Release(held);
-            Out("[Cursor] " + (gui.DragItem == null ? "empty" : $"{L(gui.DragItem.m_shared.m_name)} x{gui.DragAmount}"));
+            PrintCursor();
         }
 
         void Split(string prefabName, int amount)
@@ -270,7 +278,7 @@ namespace StandIns
             gui.OnSplitOk();
             Frame();
             Frame();
-            Out("[Cursor] " + (gui.DragItem == null ? "empty" : $"{L(gui.DragItem.m_shared.m_name)} x{gui.DragAmount}"));
+            PrintCursor();
         }
 
         /// <summary>The control showing the text in the last frame: exact match first, then contains; buttons first.</summary>

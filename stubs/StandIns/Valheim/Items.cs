@@ -23,6 +23,14 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>A new item made from the prefab: its data, sharing the prefab's shared data, with the prefab as drop prefab.</summary>
+    internal static ItemData FromPrefab(GameObject prefab)
+    {
+        var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        return item;
+    }
+
     /// <summary>Drops a copy of the item (amount of it) into the world at the position.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -226,10 +234,8 @@ public class Inventory
         {
             var p = line.Split('|');
             var prefab = ObjectDB.instance?.GetItemPrefab(p[0]);
-            var drop = prefab?.GetComponent<ItemDrop>();
-            if (drop == null) continue;
-            var item = drop.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
+            if (prefab?.GetComponent<ItemDrop>() == null) continue;
+            var item = ItemDrop.FromPrefab(prefab);
             item.m_stack = int.Parse(p[1], CultureInfo.InvariantCulture);
             item.m_quality = int.Parse(p[2], CultureInfo.InvariantCulture);
             item.m_durability = float.Parse(p[3], CultureInfo.InvariantCulture);

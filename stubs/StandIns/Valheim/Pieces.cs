@@ -46,9 +46,7 @@ public class Piece : MonoBehaviour
         foreach (var req in m_resources)
         {
             if (req?.m_resItem == null || !req.m_recover || req.m_amount <= 0) continue;
-            var item = req.m_resItem.m_itemData.Clone();
-            item.m_dropPrefab = req.m_resItem.gameObject;
-            ItemDrop.DropItem(item, req.m_amount, transform.position + Vector3.up, Quaternion.identity);
+            ItemDrop.DropItem(ItemDrop.FromPrefab(req.m_resItem.gameObject), req.m_amount, transform.position + Vector3.up, Quaternion.identity);
         }
     }
 }
