@@ -127,11 +127,14 @@ namespace MagicStorageValheim
         }
 
         /// <summary>
-        /// Other modifiers do not stop the key, since Shift + open links a remote.
+        /// Other modifiers do not stop the key, since Shift + open links a remote; BepInEx's
+        /// <c>KeyboardShortcut.IsDown</c> fires only on the exact combination, so this tests it itself.
         /// </summary>
         internal static bool OpenButtonDown()
         {
-            return OpenKey != null && OpenKey.Value.IsDown();
+            if (OpenKey == null) return false;
+            var shortcut = OpenKey.Value;
+            return shortcut.MainKey != KeyCode.None && Input.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(Input.GetKey);
         }
 
         internal void OpenStorageCore(StorageCore core)

@@ -91,8 +91,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -153,7 +151,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigEntryBase> Entries => m_entries;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -257,9 +254,12 @@ namespace BepInEx.Configuration
             m_modifiers = modifiers ?? Array.Empty<KeyCode>();
         }
 
-        /// <summary>The main key went down this frame while the shortcut's own modifiers are held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
+        static readonly KeyCode[] s_modifierKeys = { KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt };
+
+        /// <summary>Only the exact combination: the main key went down this frame, the shortcut's own
+        /// modifiers are held and no other Shift/Ctrl/Alt key is.</summary>
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey)
+            && !s_modifierKeys.Except(Modifiers.Append(MainKey)).Any(Input.GetKey);
 
         public string Serialize() => MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
         public override string ToString() => Serialize();
