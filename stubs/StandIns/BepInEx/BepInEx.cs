@@ -124,7 +124,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T m_value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
             : base(file, definition, typeof(T), defaultValue, description) { m_value = defaultValue; }
 
@@ -138,7 +137,6 @@ namespace BepInEx.Configuration
             if (Equals(v, m_value)) return;
             m_value = v;
             if (save && ConfigFile.SaveOnConfigSet) ConfigFile.Save();
-            SettingChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -35,7 +35,6 @@ namespace StandIns
 
         /// <summary>Everything printed since the driver started.</summary>
         public string Transcript => HostOutput.Transcript.ToString();
-        public BaseUnityPlugin Plugin => m_plugin;
         public string ConfigPath => m_plugin.Config.ConfigFilePath;
 
         /// <summary>Builds the world, loads every [BepInPlugin] class of the assembly and lets Jotunn announce the prefabs.</summary>
@@ -139,7 +138,7 @@ namespace StandIns
             Input.mousePosition = new Vector3(guiPoint.x, UnityEngine.Screen.height - guiPoint.y, 0);
         }
 
-        void MouseFrame(EventType type, bool shift = false)
+        void MouseFrame(EventType type)
         {
             if (type == EventType.MouseDown) Input.MouseDown(0);
             if (type == EventType.MouseUp) Input.MouseUp(0);

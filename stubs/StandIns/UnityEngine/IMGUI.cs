@@ -88,7 +88,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint + GUI.s_offset;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint - GUI.s_offset;
     }
 
     public static class GUI
@@ -97,7 +96,6 @@ namespace UnityEngine
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool enabled = true;
-        public static Color color = Color.white;
 
         internal static Vector2 s_offset;
         static Rect s_clip;

@@ -45,7 +45,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
@@ -74,8 +73,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 position => new Vector2(x, y);
@@ -112,6 +109,5 @@ namespace UnityEngine
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
-        public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
     }
 }

@@ -76,7 +76,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -157,7 +156,6 @@ namespace UnityEngine
         Transform m_parent;
         public Vector3 localPosition;
         public Quaternion rotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Vector3 position
@@ -165,7 +163,6 @@ namespace UnityEngine
             get => m_parent == null ? localPosition : m_parent.position + localPosition;
             set => localPosition = m_parent == null ? value : value - m_parent.position;
         }
-        public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
@@ -212,7 +209,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax, sizeDelta, anchoredPosition;
+        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax;
     }
 
     public class Behaviour : Component
@@ -255,8 +252,6 @@ namespace UnityEngine
             Scene.StepCoroutine(co);
             return co;
         }
-
-        public void StopAllCoroutines() => Scene.Coroutines.RemoveAll(c => c.m_owner == this);
     }
 
     /// <summary>The live scene: every GameObject, component lifecycle calls and coroutines.</summary>

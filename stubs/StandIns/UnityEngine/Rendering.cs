@@ -42,7 +42,6 @@ namespace UnityEngine
         public Color GetColor(string property) => m_colors.TryGetValue(property, out var c) ? c : Color.black;
         public void SetColor(string property, Color value) { if (m_colors.ContainsKey(property)) m_colors[property] = value; }
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public class Renderer : Component
@@ -68,7 +67,6 @@ namespace UnityEngine
             get => materials.FirstOrDefault();
             set => materials = new[] { value };
         }
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -97,7 +95,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
@@ -120,7 +117,6 @@ namespace UnityEngine
             m_pixels = new Color[width * height];
         }
         public void SetPixels(Color[] colors) => m_pixels = colors.ToArray();
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -198,7 +194,6 @@ namespace UnityEngine
 
     public class CanvasGroup : Behaviour
     {
-        public float alpha = 1f;
         public bool blocksRaycasts = true, interactable = true;
     }
 }
@@ -231,10 +226,7 @@ namespace UnityEngine.UI
         public bool raycastTarget = true;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite;
-    }
+    public class Image : Graphic { }
 
     public class Button : Behaviour
     {

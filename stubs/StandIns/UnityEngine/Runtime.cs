@@ -14,9 +14,8 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static float deltaTime { get; internal set; } = 1f / 60f;
         public static int frameCount { get; internal set; }
-        internal static void Advance(float dt) { time += dt; deltaTime = dt; frameCount++; }
+        internal static void Advance(float dt) { time += dt; frameCount++; }
         internal static void Reset() { time = 0; frameCount = 0; }
     }
 
@@ -33,23 +32,20 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
-        static readonly bool[] s_mouse = new bool[3], s_mouseDown = new bool[3], s_mouseUp = new bool[3];
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
+        static readonly bool[] s_mouse = new bool[3], s_mouseUp = new bool[3];
         public static Vector3 mousePosition { get; internal set; }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => s_mouse[button];
-        public static bool GetMouseButtonDown(int button) => s_mouseDown[button];
         public static bool GetMouseButtonUp(int button) => s_mouseUp[button];
 
         internal static void Press(KeyCode key) { if (s_held.Add(key)) s_down.Add(key); }
-        internal static void Release(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); }
-        internal static void MouseDown(int b) { s_mouse[b] = true; s_mouseDown[b] = true; }
+        internal static void Release(KeyCode key) => s_held.Remove(key);
+        internal static void MouseDown(int b) => s_mouse[b] = true;
         internal static void MouseUp(int b) { s_mouse[b] = false; s_mouseUp[b] = true; }
-        internal static IEnumerable<KeyCode> Held => s_held;
-        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); Array.Clear(s_mouseDown); Array.Clear(s_mouseUp); }
+        internal static void EndFrame() { s_down.Clear(); Array.Clear(s_mouseUp); }
         internal static void Reset() { s_held.Clear(); EndFrame(); Array.Clear(s_mouse); mousePosition = Vector3.zero; }
     }
 
@@ -90,12 +86,9 @@ namespace UnityEngine
         }
 
         internal static void Reset(string path) { FilePath = path; s_values = null; }
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static int GetInt(string key, int defaultValue = 0)
             => Values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetString(string key, string value) => Values[key] = value ?? "";
         public static void Save()
         {
             if (FilePath == null) return;
@@ -105,9 +98,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => HostOutput.Line("[Unity] " + message);
-        public static void LogWarning(object message) => HostOutput.Line("[Unity warning] " + message);
-        public static void LogError(object message) => HostOutput.Line("[Unity error] " + message);
         public static void LogException(Exception e) => HostOutput.Line("[Unity exception] " + e);
     }
 }

@@ -119,7 +119,6 @@ public class HotkeyBar : MonoBehaviour
 {
     public class ElementData
     {
-        public bool m_used;
         public GameObject m_go;
     }
 
@@ -136,7 +135,6 @@ public class HotkeyBar : MonoBehaviour
             go.transform.SetParent(transform, false);
             m_elements.Add(new ElementData { m_go = go });
         }
-        for (int i = 0; i < m_elements.Count; i++) m_elements[i].m_used = player.GetInventory().GetItemAt(i, 0) != null;
     }
 }
 
@@ -156,7 +154,6 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
     internal ItemDrop.ItemData DragItem => m_dragItem;
-    internal Inventory DragInventory => m_dragInventory;
     internal int DragAmount => m_dragAmount;
 
     public void Show(Container container, int activeGroup = 1)

@@ -74,8 +74,6 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public bool m_equipped;
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
@@ -122,13 +120,11 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    readonly string m_name;
     int m_width, m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;

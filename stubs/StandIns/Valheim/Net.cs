@@ -10,20 +10,16 @@ public class ZDO
     internal const long LocalPeer = 1;
     long m_owner = LocalPeer;
     internal string m_prefab = "";
-    internal Vector3 m_position;
     readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
     readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
-    readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
 
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == LocalPeer;
     public string GetString(string name, string defaultValue = "") => m_strings.TryGetValue(name, out var v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => m_ints.TryGetValue(name, out var v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => m_floats.TryGetValue(name, out var v) ? v : defaultValue;
     public void Set(string name, string value) => m_strings[name] = value;
     public void Set(string name, int value) => m_ints[name] = value;
-    public void Set(string name, float value) => m_floats[name] = value;
 }
 
 public class ZNetView : MonoBehaviour
@@ -33,7 +29,7 @@ public class ZNetView : MonoBehaviour
 
     void Awake()
     {
-        m_zdo = m_initZDO ?? new ZDO { m_prefab = gameObject.name.Replace("(Clone)", ""), m_position = transform.position };
+        m_zdo = m_initZDO ?? new ZDO { m_prefab = gameObject.name.Replace("(Clone)", "") };
         m_initZDO = null;
         ZNetScene.instance?.m_instances.Add(this);
     }

@@ -10,7 +10,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
@@ -25,7 +24,6 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public string m_description = "";
     public PieceCategory m_category;
-    public Sprite m_icon;
     public Requirement[] m_resources = Array.Empty<Requirement>();
 
     public class Requirement
@@ -98,7 +96,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public Inventory GetInventory() => m_inventory;
-    public string GetHoverName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");

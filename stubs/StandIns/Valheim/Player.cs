@@ -32,7 +32,6 @@ public class Humanoid : Character
     internal ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem;
 
     public Inventory GetInventory() => m_inventory;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
     /// <summary>Equips the item in its slot, unequipping what that slot (or hand) held.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
