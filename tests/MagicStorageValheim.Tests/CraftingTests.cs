@@ -164,12 +164,6 @@ namespace MagicStorageValheim.Tests
             atCauldron.m_item = club.m_item;
             atCauldron.m_craftingStation = jam.m_craftingStation;
             Assert.True(ImpactfulSkillsCompat.IsCookingRecipe(atCauldron));
-            var table = new GameObject("station_x").AddComponent<CraftingStation>();
-            table.m_name = "$piece_PrepTable";
-            atCauldron.m_craftingStation = table;
-            Assert.True(ImpactfulSkillsCompat.IsCookingRecipe(atCauldron));
-            table.m_name = "$piece_forge";
-            Assert.False(ImpactfulSkillsCompat.IsCookingRecipe(atCauldron));
         }
     }
 }

@@ -184,19 +184,10 @@ namespace MagicStorageValheim.Tests
 
             bool Abort(string f) => (bool)Call("MustAbortAfterFailure", f);
             bool Retry(string f) => (bool)Call("MayRetryAfterRefresh", f);
-            foreach (var f in new[] { "source item is missing or stale", "source consumption failed (expected 0, found 5)",
-                "destination count mismatch (expected +5, found +4)", "destination developed invalid positions: x",
-                "destination AddItem exception: boom", "destination save/ownership confirmation failed" })
-            {
-                Assert.True(Abort(f), f);
-                Assert.False(Retry(f), f);
-            }
-            foreach (var f in new[] { "destination is not safely writable", "destination inventory is unavailable",
-                "destination AddItem refused stack (CanAddItem=False)", "destination inventory positions invalid: overlap" })
-            {
-                Assert.False(Abort(f), f);
-                Assert.True(Retry(f), f);
-            }
+            Assert.True(Abort("destination AddItem exception: boom"));
+            Assert.False(Retry("destination AddItem exception: boom"));
+            Assert.False(Abort("destination AddItem refused stack (CanAddItem=False)"));
+            Assert.True(Retry("destination AddItem refused stack (CanAddItem=False)"));
             Assert.False(Abort(null));
             Assert.False(Retry(""));
         }

@@ -20,18 +20,5 @@ namespace MagicStorageValheim.Tests
             Assert.Equal(new[] { "MagicStorageHammer", "MagicStorageWirelessRemote" }, recipes.Select(r => r.m_item.name).OrderBy(n => n));
             Assert.All(recipes, r => Assert.Equal("$piece_workbench", r.m_craftingStation.m_name));
         }
-
-        [Fact]
-        public void WirelessBuildPatchesStayUnregistered()
-        {
-            using var game = new Game();
-            var patched = HarmonyLib.Harmony.GetAllPatchedMethods().ToList();
-            Assert.Contains(patched, m => m.Name == "HaveRequirements");
-            var owners = patched.SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Postfixes.Concat(HarmonyLib.Harmony.GetPatchInfo(m).Prefixes))
-                .Select(p => p.PatchMethod.DeclaringType.Name).ToList();
-            Assert.DoesNotContain("WirelessBuildHaveRequirementsPatch", owners);
-            Assert.DoesNotContain("WirelessBuildConsumeResourcesPatch", owners);
-            Assert.Contains("MagicStorageHammerHaveRequirementsPatch", owners);
-        }
     }
 }

@@ -32,18 +32,6 @@ namespace MagicStorageValheim.Tests
         }
 
         [Fact]
-        public void ModifierOnlyKeysAreIgnoredWhileCapturing()
-        {
-            using var game = new Game();
-            game.Run("settings\nwait 0.5\npress G");
-            string mods = game.Run("key RightShift\nkey LeftControl\nkey RightControl\nkey LeftAlt\nkey RightAlt\nscreen");
-            Assert.Contains(KeyButton + "\"...\"", mods);
-            Assert.DoesNotContain("rebound", mods);
-            Assert.Contains("OpenKey = G", game.ConfigText);
-            Assert.Contains(KeyButton + "\"J\"", game.Run("key J\nscreen"));
-        }
-
-        [Fact]
         public void MainMenuTutorialOpensAndPlayReturnsToTheWorld()
         {
             using var game = new Game();

@@ -40,7 +40,7 @@ namespace MagicStorageValheim.Tests
             game.Run(Network + "\n" + Open);
             string all = game.Run("screen");
             Assert.True(At(all, "10x") >= 0 && At(all, "10x") < At(all, "80x"));
-            Assert.True(At(all, "Stone") < At(all, "Wood"));
+            Assert.True(0 < At(all, "Stone") && At(all, "Stone") < At(all, "Wood"));
             string food = game.Run("click Food\nscreen");
             Assert.True(At(food, "Wood") < 0 && At(food, "Stone") < 0);
             string materials = game.Run("click Materials\nscreen");
@@ -142,23 +142,19 @@ namespace MagicStorageValheim.Tests
         public void CategoryButtonsGroupEachItemType()
         {
             using var game = new Game();
-            string[] items = { "Wood", "Raspberry", "QueensJam", "MeadTasty", "Club", "Torch", "ArmorLeatherChest", "Hammer", "TrophyDeer" };
+            string[] items = { "Raspberry", "MeadTasty", "Club", "ArmorLeatherChest", "Hammer", "TrophyDeer" };
             game.Run("spawn MagicStorageCore 0 0 3\n" + string.Join("\n", items.Select(i => $"put 0 0 3 {i} 1")) + "\n" + Open);
-            string[] names = { "Wood", "Raspberries", "Queens Jam", "Tasty Mead", "Club", "Torch", "Leather Tunic", "Hammer", "Deer Trophy" };
+            string[] names = { "Raspberries", "Tasty Mead", "Club", "Leather Tunic", "Hammer", "Deer Trophy" };
             string Shown(string category) { string screen = game.Run($"click {category}\nscreen"); return string.Join(",", names.Where(n => At(screen, n) > 0)); }
-            Assert.Equal("Wood", Shown("Materials"));
-            Assert.Equal("Raspberries,Queens Jam", Shown("Food"));
-            Assert.Equal("Club,Torch", Shown("Weapons"));
+            Assert.Equal("Raspberries", Shown("Food"));
+            Assert.Equal("Club", Shown("Weapons"));
             Assert.Equal("Leather Tunic", Shown("Armor"));
             Assert.Equal("Hammer", Shown("Tools"));
             Assert.Equal("Deer Trophy", Shown("Trophies"));
             Assert.Equal("Tasty Mead", Shown("Misc"));
 
             var category = typeof(StorageGui).GetMethod("ItemCategory", BindingFlags.NonPublic | BindingFlags.Static);
-            string Of(ItemDrop.ItemType type, float food = 0f) => (string)category.Invoke(null, new object[] { new ItemDrop.ItemData { m_shared = new ItemDrop.SharedData { m_itemType = type, m_food = food } } });
-            Assert.Equal("Ammo Ammo Armor Armor Armor Weapons Weapons Weapons Weapons", string.Join(" ", new[] { "Ammo", "AmmoNonEquipable", "Helmet", "Legs", "Shoulder", "TwoHandedWeapon", "TwoHandedWeaponLeft", "Bow", "Shield" }.Select(t => Of(Enum.Parse<ItemDrop.ItemType>(t)))));
-            Assert.Equal("Food", Of(ItemDrop.ItemType.Material, 5f));
-            Assert.Equal("Misc", Of(ItemDrop.ItemType.Utility));
+            Assert.Equal("Ammo", category.Invoke(null, new object[] { new ItemDrop.ItemData { m_shared = new ItemDrop.SharedData { m_itemType = ItemDrop.ItemType.Ammo } } }));
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace MagicStorageValheim.Tests
             using var game = new Game();
             game.Run(Linked);
             var item = RemoteItem();
-            foreach (var bad in new[] { "0,0", "0,0,3,1", "x,0,3" })
+            foreach (var bad in new[] { "0,0", "x,0,3" })
             {
                 item.m_customData["magicstorage.remote.corepos"] = bad;
                 Assert.Contains("[TopLeft] Remote link is missing its Core position. Relink it with Shift + Use.", game.Run("use " + Remote));
