@@ -931,6 +931,9 @@ public sealed class StorageGui : MonoBehaviour
 
     private void Craft(Recipe recipe)
     {
+        // Stored counts are read afresh, so no material is used for a craft that storage can no
+        // longer cover.
+        RefreshCache(true);
         if(!CanCraft(recipe,out string error)){MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,error);return;}
         var result=recipe.m_item?.m_itemData;if(result==null)return;
         var clone=result.Clone();
@@ -1043,9 +1046,11 @@ public sealed class StorageGui : MonoBehaviour
 
     private void UpgradeItem(UpgradeEntry entry)
     {
+        RefreshCache(true);
         if(!CanUpgrade(entry,out string why)){MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,why);return;}
         int target=entry.Item.m_quality+1;
-        foreach(var req in ActiveUpgradeRequirements(entry.Recipe,target))ConsumeCombinedMaterial(req.m_resItem.m_itemData.m_shared.m_name,UpgradeRequirementAmount(req,target));
+        foreach(var req in ActiveUpgradeRequirements(entry.Recipe,target))
+            if(!ConsumeCombinedMaterial(req.m_resItem.m_itemData.m_shared.m_name,UpgradeRequirementAmount(req,target))){MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,"Materials changed; upgrade cancelled");RefreshCache(true);return;}
         entry.Item.m_quality=target;
         // Durability is refilled to the new maximum for the higher quality. If that call throws,
         // the old durability is kept.

@@ -64,6 +64,26 @@ namespace MagicStorageValheim.Tests
         }
 
         [Fact]
+        public void StorageEmptiedSinceTheLastRefreshCostsNothingAndUpgradesNothing()
+        {
+            using var game = new Game();
+            // Another player takes the stored wood between the window's refreshes.
+            static void TakeStoredWood() => Object.FindObjectsByType<StorageUnit>(FindObjectsSortMode.None).Single().Container.GetInventory().RemoveItem("$item_wood", 9);
+            game.Run(Network + "spawn piece_workbench 5 0 0 1\nput 3 0 3 Wood 9\ngive Wood 1\ngive Club 1\n" + Open + "click Crafting");
+            TakeStoredWood();
+            string craft = game.Run("click Craft\ninv");
+            Assert.Contains("[TopLeft] Missing materials", craft);
+            Assert.Contains("Wood \"Wood\" x1 ", craft);
+
+            game.Run("put 3 0 3 Wood 9\nclick Upgrade\nwait 1");
+            TakeStoredWood();
+            string upgrade = game.Run("click Upgrade @2\ninv");
+            Assert.Contains("[TopLeft] Missing materials", upgrade);
+            Assert.Contains("Club \"Club\" x1 q1", upgrade);
+            Assert.Contains("Wood \"Wood\" x1 ", upgrade);
+        }
+
+        [Fact]
         public void DepositRepairsOnlyNearAStationAndWhileEnabled()
         {
             using var game = new Game();
