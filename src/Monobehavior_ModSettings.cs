@@ -178,6 +178,9 @@ namespace MagicStorageValheim
         /// </summary>
         private void OnGUI()
         {
+            // Capture ends with its row, so closing Settings while it waits leaves later key
+            // presses to gameplay.
+            if (_row == null) _capturing = false;
             if (!_capturing) return;
 
             Event e = Event.current;

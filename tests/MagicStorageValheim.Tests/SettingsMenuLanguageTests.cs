@@ -29,6 +29,14 @@ namespace MagicStorageValheim.Tests
             Assert.Contains(KeyButton + "\"H\"", game.Run("key Escape\npress H\nkey Escape\nscreen"));
             Assert.Contains("OpenKey = H", game.ConfigText);
             Assert.Contains("[Settings] press a key to bind Open Radial Wheel", game.Run("press T"));
+
+            // Settings closed by mouse while the row waits for a key: the next key is gameplay.
+            game.Run("press H");
+            var settings = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(UnityEngine.FindObjectsSortMode.None).First().transform;
+            while (settings.parent != null) settings = settings.parent;
+            UnityEngine.Object.Destroy(settings.gameObject);
+            Assert.DoesNotContain("rebound", game.Run("frames 1\nkey J"));
+            Assert.Contains("OpenKey = H", game.ConfigText);
         }
 
         [Fact]
