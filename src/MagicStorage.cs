@@ -199,6 +199,11 @@ namespace MagicStorageValheim
             // Storage counts only for the piece currently selected, so other HaveRequirements
             // queries for the same player keep inventory-only results.
             if (selected == null || !ReferenceEquals(queried, selected)) return;
+            // Storage stands in for resources alone: a piece not yet known, or one whose build
+            // station is out of range, keeps the failed result.
+            if (__args.Any(a => a is Player.RequirementMode mode && mode == Player.RequirementMode.IsKnown)) return;
+            if (queried.m_craftingStation != null
+                && CraftingStation.HaveBuildStationInRange(queried.m_craftingStation.m_name, __instance.transform.position) == null) return;
             if (WirelessBuildResources.CanAfford(__instance, queried)) __result = true;
         }
     }

@@ -282,6 +282,10 @@ internal static class MagicStorageHammerHaveRequirementsPatch
         // game's answer.
         if (!string.Equals(modeName, "CanBuild", StringComparison.Ordinal)
             && !string.Equals(modeName, "CanAlmostBuild", StringComparison.Ordinal)) return;
+        // A build station out of range keeps the failed result; storage stands in for resources
+        // alone.
+        if (piece.m_craftingStation != null
+            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, __instance.transform.position) == null) return;
         if (!MagicStorageHammerSystem.BeginMenuSnapshot(__instance)) return;
         if (MagicStorageHammerSystem.CanAffordMenuSnapshot(__instance, piece)) __result = true;
     }

@@ -98,7 +98,7 @@ namespace MagicStorageValheim.Tests
         }
 
         [Fact]
-        public void OnlyCanBuildAndCanAlmostBuildAreWidenedByStorage()
+        public void OnlyCanBuildAndCanAlmostBuildAreWidenedByStorageAndNeverPastAMissingStation()
         {
             using var game = new Game();
             game.Run(Linked);
@@ -107,6 +107,12 @@ namespace MagicStorageValheim.Tests
             Assert.True(player.HaveRequirements(chest, Player.RequirementMode.CanBuild));
             Assert.True(player.HaveRequirements(chest, Player.RequirementMode.CanAlmostBuild));
             Assert.False(player.HaveRequirements(chest, Player.RequirementMode.IsKnown));
+
+            var wall = Select("wood_wall");
+            wall.m_craftingStation = player.m_buildPieces.m_pieces.Single(p => p.name == "piece_workbench").GetComponent<CraftingStation>();
+            Assert.False(player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+            game.Run("spawn piece_workbench 2 0 0");
+            Assert.True(player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's build pieces, recipes, stations, containers and the item database:
-// plain data with the vanilla rules the mod relies on (requirement amounts, dropping resources,
-// container interaction and hover text, saving the container's items in its ZDO).
+// plain data with the vanilla rules the mod relies on (requirement amounts, build stations in
+// range, dropping resources, container interaction and hover text, saving the container's items
+// in its ZDO).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,7 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public string m_description = "";
     public PieceCategory m_category;
+    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = Array.Empty<Requirement>();
 
     public class Requirement
@@ -77,8 +79,14 @@ public class CraftingStation : MonoBehaviour
     public string m_name = "";
     public bool m_upgrader;
     internal int m_level = 1;
+    internal float m_rangeBuild = 40f;
 
     public int GetLevel(bool checkExtensions = true) => m_level;
+
+    /// <summary>A station of that name whose build range covers the point, or null.</summary>
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
+        => UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)
+            .FirstOrDefault(s => s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
 }
 
 public class Container : MonoBehaviour, Hoverable, Interactable

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's characters (Character, Humanoid, Player, Skills): the local player's
 // inventory, equipment, known materials and recipes, crafting station, skills, and the vanilla
-// build and crafting checks (HaveRequirements, ConsumeResources) over the inventory.
+// build and crafting checks (HaveRequirements, ConsumeResources) over the inventory and the
+// build stations in range.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -151,6 +152,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
+        if (mode == RequirementMode.CanBuild && piece.m_craftingStation != null
+            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null) return false;
         foreach (var req in piece.m_resources)
         {
             if (req.m_resItem == null) continue;
