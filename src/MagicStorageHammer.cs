@@ -291,6 +291,14 @@ internal static class MagicStorageHammerHaveRequirementsPatch
     }
 }
 
+// Any inventory change, a move by hand included, drops the frozen snapshot, so the next build
+// check counts storage and carried items again.
+[HarmonyPatch(typeof(Inventory), "Changed")]
+internal static class MagicStorageHammerInventoryChangedPatch
+{
+    private static void Postfix() => MagicStorageHammerSystem.Invalidate();
+}
+
 [HarmonyPatch]
 internal static class MagicStorageHammerConsumeResourcesPatch
 {

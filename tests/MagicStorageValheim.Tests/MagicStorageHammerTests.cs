@@ -114,5 +114,14 @@ namespace MagicStorageValheim.Tests
             game.Run("spawn piece_workbench 2 0 0");
             Assert.True(player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
         }
+
+        [Fact]
+        public void ItemsMovedByHandAfterEquippingAreCountedByTheNextBuildCheck()
+        {
+            using var game = new Game();
+            game.Run(Linked + "\nspawn piece_chest_wood 0 0 -3\nbuildmenu\nkey G\nclick Wood shift\nkey Escape\nlook 0 0.5 -3\ninteract\nctrlclick Wood\nkey Escape");
+            Assert.Contains("piece_chest_wood \"Chest\" (Furniture): Wood 10 -> missing materials", game.Run("buildmenu"));
+            Assert.Contains("[Build] missing materials for piece_chest_wood", game.Run("place piece_chest_wood 0 0 8"));
+        }
     }
 }

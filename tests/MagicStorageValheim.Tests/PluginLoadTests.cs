@@ -9,7 +9,7 @@ namespace MagicStorageValheim.Tests
         public void LoadWritesDefaultsPatchesAndRegistersPiecesAndRecipes()
         {
             using var game = new Game();
-            Assert.Contains("[Info   :Magic Storage] Magic Storage 1.4.9 loaded: 19 Harmony patch classes applied", game.Transcript);
+            Assert.Contains("[Info   :Magic Storage] Magic Storage 1.4.9 loaded: 20 Harmony patch classes applied", game.Transcript);
             string cfg = game.ConfigText;
             foreach (var line in new[] { "NetworkRadius = 30", "RepairOnDeposit = true", "OpenKey = G", "X = 8", "Y = -1", "Width = 860", "Height = 600" })
                 Assert.Contains(line, cfg);

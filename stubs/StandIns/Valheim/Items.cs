@@ -130,6 +130,8 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+    /// <summary>Called after every change of the items, as the game does.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed() { }
 
     static bool Stackable(ItemDrop.ItemData a, ItemDrop.ItemData b)
@@ -176,6 +178,7 @@ public class Inventory
             m_inventory.Add(part);
             remaining -= part.m_stack;
         }
+        Changed();
         return true;
     }
 
@@ -185,16 +188,23 @@ public class Inventory
         if (GetItemAt(pos.x, pos.y) != null) return false;
         item.m_gridPos = pos;
         m_inventory.Add(item);
+        Changed();
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
         item.m_stack -= Math.Min(amount, item.m_stack);
         if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
         return true;
     }
 
