@@ -249,7 +249,7 @@ namespace MagicStorageValheim
         /// and stored, plus additional French entries. The language is matched as given, so callers
         /// pass the normalized name. This runs after TryRemote, so the French remote keys here are
         /// reached only if Remote has no French entry. The French hammer and tutorial keys are
-        /// reached only when the MS140Loc branch in T does not return them.
+        /// reached only when the MSTutorialAndHammerLoc branch in T does not return them.
         /// </summary>
         static bool TryExtra(string lang,string key,out string value)
         {
@@ -296,28 +296,27 @@ namespace MagicStorageValheim
             return locales.TryGetValue(lang,out d)&&d.TryGetValue(key,out value);
         }
         /// <summary>
-        /// Resolution order is: the MS140Loc texts for tutorial and hammer keys, then Remote, then
-        /// TryExtra, then the core table L, then English. The first source that has the key wins.
-        /// The English text is computed first, so every miss ends on the same fallback.
+        /// Resolution order is: the MSTutorialAndHammerLoc texts for tutorial and hammer keys, then
+        /// Remote, then TryExtra, then the core table L, then English. The first source that has the
+        /// key wins. The English text is computed first, so every miss ends on the same fallback.
         /// </summary>
         internal static string T(string key) {
             // An unknown key is returned verbatim, which keeps a missing entry visible on screen
             // rather than blank.
             string fallback = En.TryGetValue(key, out var e) ? e : key;
-            string lang = Language;
-            lang = NormalizeLanguage(lang);
-            string[] mp;
-            // mp is read at indices 0 to 3 only. Index 1 serves both the tutorial title and,
+            string lang = NormalizeLanguage(Language);
+            string[] texts;
+            // texts is read at indices 0 to 3 only. Index 1 serves both the tutorial title and,
             // prefixed with "Magic Storage — ", the window title.
-            if (MS140Loc.Try(lang, out mp)) {
-                if (string.Equals(key,"tutorial_button",StringComparison.OrdinalIgnoreCase)) return mp[0];
-                if (string.Equals(key,"tutorial_title",StringComparison.OrdinalIgnoreCase)) return mp[1];
-                if (string.Equals(key,"tutorial_window_title",StringComparison.OrdinalIgnoreCase)) return "Magic Storage — "+mp[1];
-                if (string.Equals(key,"magic_storage_hammer",StringComparison.OrdinalIgnoreCase)) return mp[2];
-                if (string.Equals(key,"magic_storage_hammer_desc",StringComparison.OrdinalIgnoreCase)) return mp[3];
+            if (MSTutorialAndHammerLoc.Try(lang, out texts)) {
+                if (string.Equals(key,"tutorial_button",StringComparison.OrdinalIgnoreCase)) return texts[0];
+                if (string.Equals(key,"tutorial_title",StringComparison.OrdinalIgnoreCase)) return texts[1];
+                if (string.Equals(key,"tutorial_window_title",StringComparison.OrdinalIgnoreCase)) return "Magic Storage — "+texts[1];
+                if (string.Equals(key,"magic_storage_hammer",StringComparison.OrdinalIgnoreCase)) return texts[2];
+                if (string.Equals(key,"magic_storage_hammer_desc",StringComparison.OrdinalIgnoreCase)) return texts[3];
             }
             if (TryRemote(lang,key,out var remote)) return remote;
-            if (TryExtra(lang,key,out var xl)) return xl;
+            if (TryExtra(lang,key,out var extra)) return extra;
             // After normalization, this is the main lookup for the fourteen core keys.
             if (L.TryGetValue(lang,out var d) && d.TryGetValue(key,out var v)) return v;
             if (lang.IndexOf("Brazil",StringComparison.OrdinalIgnoreCase)>=0 && L["Portuguese_Brazilian"].TryGetValue(key,out v)) return v;

@@ -197,7 +197,7 @@ namespace MagicStorageValheim
             GUIStyle subheading = new GUIStyle(GUI.skin.label) { fontSize = 16, fontStyle = FontStyle.Bold, wordWrap = true };
             float y = area.y;
             float w = area.width;
-            System.Action<string,GUIStyle,float> Add = (text, style, pad) =>
+            Action<string,GUIStyle,float> Add = (text, style, pad) =>
             {
                 float h = style.CalcHeight(new GUIContent(text), w);
                 GUI.Label(new Rect(area.x, y, w, h), text, style);
@@ -206,10 +206,10 @@ namespace MagicStorageValheim
 
             // Any non-French language that has a localized table shows only its heading (entry 1)
             // and body (entry 4) and stops.
-            if ((MSLoc.Language ?? string.Empty).IndexOf("French", StringComparison.OrdinalIgnoreCase) < 0 && MS140Loc.Try(MSLoc.Language, out string[] enTutorial))
+            if ((MSLoc.Language ?? string.Empty).IndexOf("French", StringComparison.OrdinalIgnoreCase) < 0 && MSTutorialAndHammerLoc.Try(MSLoc.Language, out string[] tutorialTexts))
             {
-                Add(enTutorial[1], heading, 8);
-                Add(enTutorial[4], body, 8);
+                Add(tutorialTexts[1], heading, 8);
+                Add(tutorialTexts[4], body, 8);
                 return;
             }
 

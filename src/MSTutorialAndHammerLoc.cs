@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MagicStorageValheim
 {
-    internal static class MS140Loc
+    internal static class MSTutorialAndHammerLoc
     {
         private static readonly Dictionary<string, string[]> D = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
