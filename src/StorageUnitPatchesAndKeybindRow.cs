@@ -36,7 +36,7 @@ namespace MagicStorageValheim
         /// Returning false skips the game's Interact and uses __result; returning true lets the
         /// normal container open run.
         /// </summary>
-        private static bool Prefix(Container __instance, System.Reflection.MethodBase __originalMethod, object[] __args, ref bool __result)
+        private static bool Prefix(Container __instance, MethodBase __originalMethod, object[] __args, ref bool __result)
         {
             var unit = __instance?.GetComponent<StorageUnit>();
             // Containers without a StorageUnit component keep their normal behaviour.
@@ -88,7 +88,7 @@ namespace MagicStorageValheim
         /// <summary>
         /// Binds every parameterless GetHoverText overload on Container that returns string.
         /// </summary>
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             return typeof(Container)
                 .GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
