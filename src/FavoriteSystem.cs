@@ -42,8 +42,8 @@ namespace MagicStorageValheim
             if (Player.m_localPlayer == null || grid == null || item == null) return true;
             // Both the game's input layer and raw Unity input are checked, so Alt is seen even
             // when one of the two is blocked.
-            bool altMiddle = ZInput.GetKey(KeyCode.LeftAlt, true) || ZInput.GetKey(KeyCode.RightAlt, true) || Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
-            if (!altMiddle) return true;
+            bool altHeld = ZInput.GetKey(KeyCode.LeftAlt, true) || ZInput.GetKey(KeyCode.RightAlt, true) || Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+            if (!altHeld) return true;
 
             Inventory playerInv = Player.m_localPlayer.GetInventory();
             // Only items in the player's own inventory can be toggled, and equipped items pass

@@ -112,7 +112,7 @@ namespace MagicStorageValheim
 
         internal static int InventoryCount(Player player, string sharedName)
         {
-            var inv = (player as Humanoid)?.GetInventory();
+            var inv = player?.GetInventory();
             if (inv == null || string.IsNullOrEmpty(sharedName)) return 0;
             int n = 0;
             var items = inv.GetAllItems();

@@ -39,7 +39,7 @@ internal static class MagicStorageHammerSystem
 
     private static List<Container> BuildContainers(StorageCore core)
     {
-        List<Container> containers = new() { };
+        List<Container> containers = new();
         if (core == null) return containers;
         if (core.Container != null) containers.Add(core.Container);
         foreach (StorageUnit unit in UnityEngine.Object.FindObjectsByType<StorageUnit>(FindObjectsSortMode.None))
@@ -328,15 +328,15 @@ internal static class MagicStorageHammerConsumeResourcesPatch
         // Only the selected piece's own resource array counts, so repairs or other consumers that
         // pass a different array never draw from storage.
         if (selected?.m_resources == null || !ReferenceEquals(requirements, selected.m_resources)) return;
-        int count = 1;
-        // The first positive int argument is taken as the quality level; with none, count stays 1.
+        int quality = 1;
+        // The first positive int argument is taken as the quality level; with none, quality stays 1.
         foreach (object argument in __args ?? Array.Empty<object>())
-            if (argument is int value && value > 0) { count = value; break; }
+            if (argument is int value && value > 0) { quality = value; break; }
         List<KeyValuePair<string, int>> shortfalls = new();
         foreach (Piece.Requirement req in requirements)
         {
             if (req?.m_resItem?.m_itemData?.m_shared == null) continue;
-            int required = MagicStorageHammerSystem.RequirementAmount(req, count);
+            int required = MagicStorageHammerSystem.RequirementAmount(req, quality);
             string name = req.m_resItem.m_itemData.m_shared.m_name;
             // Only the part not covered by carried items is taken from storage, since the game
             // itself consumes what the player carries.

@@ -614,7 +614,7 @@ public sealed class StorageGui : MonoBehaviour
         try
         {
             var knownField=AccessTools.Field(typeof(Player),"m_knownRecipes");
-            var known=knownField?.GetValue(player) as System.Collections.Generic.ICollection<string>;
+            var known=knownField?.GetValue(player) as ICollection<string>;
             // A recipe counts as known by either its shared item name or its prefab name.
             // Reflection failures count as unknown.
             if(known!=null)return known.Contains(name)||known.Contains(prefabName);
@@ -638,7 +638,7 @@ public sealed class StorageGui : MonoBehaviour
             var knownField=AccessTools.Field(typeof(Player),"m_knownMaterial");
             // A missing material list makes every recipe fail this check. Ingredients without
             // shared data are skipped rather than failing it.
-            var known=knownField?.GetValue(player) as System.Collections.Generic.ICollection<string>;if(known==null)return false;
+            var known=knownField?.GetValue(player) as ICollection<string>;if(known==null)return false;
             foreach(var req in ActiveCraftRequirements(recipe))
             {
                 var shared=req?.m_resItem?.m_itemData?.m_shared;
@@ -766,8 +766,8 @@ public sealed class StorageGui : MonoBehaviour
         }
 
         // Add known ObjectDB recipes whose station is in range at a sufficient level.
-        var accepted_vanilla=new HashSet<Recipe>(_cachedRecipes);
-        int hashMatchedCanonical=0;
+        var acceptedRecipes=new HashSet<Recipe>(_cachedRecipes);
+        int addedFromObjectDB=0;
         if(ObjectDB.instance?.m_recipes!=null)
         {
             foreach(var recipe in ObjectDB.instance.m_recipes)
@@ -777,13 +777,13 @@ public sealed class StorageGui : MonoBehaviour
                 string key=StationKey(recipe.m_craftingStation);
                 if(!_stationLevels.TryGetValue(key,out int curLvl)||curLvl<Math.Max(1,recipe.m_minStationLevel))continue;
                 if(!PlayerKnowsRecipe(recipe))continue;
-                if(!accepted_vanilla.Add(recipe))continue;
-                _cachedRecipes.Add(recipe);hashMatchedCanonical++;
+                if(!acceptedRecipes.Add(recipe))continue;
+                _cachedRecipes.Add(recipe);addedFromObjectDB++;
                 string tab=StationTabLabel(recipe.m_craftingStation);
                 if(!_stationFilters.Contains(tab))_stationFilters.Add(tab);
             }
         }
-        if(hashMatchedCanonical>0)MagicStoragePlugin.Log.LogInfo($"v1.1.6 crafting: added {hashMatchedCanonical} canonical ObjectDB recipe(s) using detected station levels.");
+        if(addedFromObjectDB>0)MagicStoragePlugin.Log.LogInfo($"v1.1.6 crafting: added {addedFromObjectDB} canonical ObjectDB recipe(s) using detected station levels.");
         // If the selected tab disappeared after a rescan, the filter falls back to "All".
         if(!_stationFilters.Contains(_stationFilter))_stationFilter="All";
         _recipesCached=true;
@@ -901,15 +901,10 @@ public sealed class StorageGui : MonoBehaviour
         return true;
     }
 
-    private bool IsCookingCraft(Recipe recipe,ItemDrop.ItemData result)
-    {
-        return ImpactfulSkillsCompat.IsCookingRecipe(recipe,result);
-    }
-
     private void AwardCraftExperience(Recipe recipe,ItemDrop.ItemData result)
     {
         var player=Player.m_localPlayer;if(player==null||recipe==null||result==null)return;
-        bool cooking=IsCookingCraft(recipe,result);
+        bool cooking=ImpactfulSkillsCompat.IsCookingRecipe(recipe,result);
         try
         {
             // When the compatibility layer awards cooking itself, do not raise the skill again.
@@ -967,8 +962,6 @@ public sealed class StorageGui : MonoBehaviour
         CacheStationsAndRecipes();
     }
 
-    private void CacheRecipes() => CacheStationsAndRecipes();
-
     private IEnumerable<Piece.Requirement> ActiveUpgradeRequirements(Recipe recipe,int targetQuality)
     {
         if(recipe?.m_resources==null)yield break;
@@ -999,8 +992,8 @@ public sealed class StorageGui : MonoBehaviour
         {
             // The first enabled, known recipe whose result has the same shared name counts as the
             // item's upgrade recipe.
-            var out_item=r?.m_item?.m_itemData; if(out_item?.m_shared==null||!r.m_enabled)continue;
-            if(out_item.m_shared.m_name!=item.m_shared.m_name)continue;
+            var resultItem=r?.m_item?.m_itemData; if(resultItem?.m_shared==null||!r.m_enabled)continue;
+            if(resultItem.m_shared.m_name!=item.m_shared.m_name)continue;
             if(!PlayerKnowsRecipe(r))continue;
             return r;
         }
@@ -1437,13 +1430,13 @@ public sealed class StorageGui : MonoBehaviour
         {
             _craftingTab=true;
             _upgradeTab=false;
-            if(!_recipesCached)CacheRecipes();
+            if(!_recipesCached)CacheStationsAndRecipes();
         }
         if(FitButton(new Rect(upgradeX,86,tabW,32),"Upgrade",_upgradeTab?_tabActiveStyle:_tabStyle))
         {
             _upgradeTab=true;
             _craftingTab=false;
-            if(!_recipesCached)CacheRecipes();
+            if(!_recipesCached)CacheStationsAndRecipes();
         }
         float searchX=upgradeX+tabW+12;
         if(_craftingTab||_upgradeTab)

@@ -312,7 +312,7 @@ public static class StorageNetwork
         return source.GetAllItems().Any(candidate => candidate == item);
     }
 
-    /// <summary>Public read-only freshness check for UI drag setup and shell callers.</summary>
+    /// <summary>Public read-only freshness check for the window's drag and split deposits.</summary>
     public static bool SourceItemStillPresent(Inventory source, ItemDrop.ItemData item)
         => SourceContainsExactStack(source, item, 1);
 

@@ -104,7 +104,7 @@ namespace MagicStorageValheim
             // the grid grows. An impossible size mismatch deliberately remains
             // blocked: moving or deleting stored resources behind the player's
             // back is worse than leaving a misconfigured grid untouched.
-            if ((long)expectedWidth * (long)expectedHeight < (long)currentWidth * (long)currentHeight)
+            if ((long)expectedWidth * expectedHeight < (long)currentWidth * currentHeight)
             {
                 if (Time.unscaledTime >= _nextDimensionLog)
                 {

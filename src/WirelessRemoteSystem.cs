@@ -101,8 +101,8 @@ namespace MagicStorageValheim
         }
 
         /// <summary>
-        /// Returns the linked Core for TerminalPoint creation while the player is in the
-        /// remote's configured circular area.
+        /// Returns the linked Core for build checks while the player is in the remote's
+        /// configured circular area.
         /// </summary>
         internal static bool TryGetBuildCore(Player player, out StorageCore core)
         {
@@ -121,18 +121,16 @@ namespace MagicStorageValheim
                 float remoteRange = Tiers[tier].Range;
                 float distance = Vector3.Distance(player.transform.position, corePos);
 
-                // The Fader tier has infinite range and must skip the comparison, since any
-                // distance compared with infinity is never greater anyway but the check keeps the
-                // intent explicit.
+                // The Fader tier has infinite range; no distance is greater than infinity, but the
+                // check keeps the intent explicit.
                 if (!float.IsPositiveInfinity(remoteRange) && distance > remoteRange) continue;
 
                 StorageCore loaded = FindLoadedCore(GetCoreId(item));
                 if (loaded == null)
                 {
-                    // If a remote link exists but the linked core is not loaded, the game
-                    // may still refuse to create the TerminalPoint for that Beacon. This
-                    // pokes the nearby network zones so the same kind of activation
-                    // happens before/while Build Hammer validation runs.
+                    // If a remote link exists but the linked core is not loaded, the build
+                    // check cannot reach it. This pokes the nearby network zones so the
+                    // core can load before or while the Magic Storage Hammer's checks run.
                     PokeNetworkZones(corePos);
                     // Keeps scanning other remotes; this remote may succeed on a later call once
                     // the poked zones have loaded.
@@ -321,16 +319,15 @@ namespace MagicStorageValheim
 
         private static System.Collections.IEnumerator LoadNetworkAndOpen(string coreId, Vector3 corePos, int tier)
         {
-            bool poked = PokeNetworkZones(corePos);
-            if (!poked)
+            if (!PokeNetworkZones(corePos))
             {
                 Message("Linked Core is outside the loaded world and its zone could not be activated.");
                 yield break;
             }
 
             // Give ZNetScene/ZDO/Core registration a short chance to arrive, then open
-            // using the normal path so tag/rename/access-list/sorting/UI behave exactly
-            // like a directly opened Storage Core.
+            // using the normal path so the UI behaves exactly like a directly opened
+            // Storage Core.
             for (int i = 0; i < 50; i++) // 5 seconds total
             {
                 yield return new WaitForSecondsRealtime(0.1f);
